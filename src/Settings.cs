@@ -5,14 +5,8 @@ using System.Text.Json.Serialization;
 
 namespace EldeRa;
 
-public sealed class Intrusion
-{
-    public DateTime At { get; set; }
-    public string Kind { get; set; } = "";
-}
-
 /// <summary>Everything remembered between runs. One JSON file, easy to inspect.</summary>
-public sealed class Settings
+public sealed partial class Settings
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
@@ -50,9 +44,9 @@ public sealed class Settings
     public static string Dir =>
         Environment.GetEnvironmentVariable("ELDERA_DATA") is { Length: > 0 } dir
             ? dir
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EldeRa");
+            : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EldeRa");
 
-    private static string FilePath => Path.Combine(Dir, "settings.json");
+    private static string FilePath => System.IO.Path.Combine(Dir, "settings.json");
 
     public static Settings Load()
     {
@@ -60,7 +54,14 @@ public sealed class Settings
         {
             // A null result (file containing just null) falls back to defaults.
             if (File.Exists(FilePath))
-                return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath), Json) ?? new Settings();
+            {
+                var s = JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath), Json) ?? new Settings();
+                // A shortcut that fails Valid would leave no way to lock or unlock by keyboard.
+                if (!s.Shortcut.Valid) s.Shortcut = Shortcut.Default();
+                // A restored backup without the PIN must never unlock the PC.
+                if (!s.HasPin) s.AutoUnlockMinutes = 0;
+                return s;
+            }
         }
         catch
         {

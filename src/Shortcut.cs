@@ -24,6 +24,9 @@ public sealed class Shortcut
     /// </summary>
     public bool Valid => Vk != 0 && (Ctrl || Alt || Win) && !IsModifierVk(Vk);
 
+    /// <summary>The first-run shortcut, Ctrl + Alt + N.</summary>
+    public static Shortcut Default() => new();
+
     public static bool IsModifierVk(int vk) =>
         vk is 0x10 or 0x11 or 0x12 or 0xA0 or 0xA1 or 0xA2 or 0xA3 or 0xA4 or 0xA5 or 0x5B or 0x5C;
 
