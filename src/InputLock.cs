@@ -24,7 +24,6 @@ public sealed class InputLock
     private bool ctrl, alt, shift, win;
     private Thread? thread;
     private uint threadId;
-    private IntPtr keyHook, mouseHook;
     // Held in fields so that the collector never frees a delegate that Windows still calls.
     private readonly Native.HookProc keyProc, mouseProc;
 
@@ -46,8 +45,8 @@ public sealed class InputLock
         {
             threadId = Native.GetCurrentThreadId();
             var module = Native.GetModuleHandle(null);
-            keyHook = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, keyProc, module, 0);
-            mouseHook = Native.SetWindowsHookEx(Native.WH_MOUSE_LL, mouseProc, module, 0);
+            var keyHook = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, keyProc, module, 0);
+            var mouseHook = Native.SetWindowsHookEx(Native.WH_MOUSE_LL, mouseProc, module, 0);
             if (keyHook == IntPtr.Zero || mouseHook == IntPtr.Zero)
                 error = new InvalidOperationException($"Keyboard and mouse could not be frozen (Windows error {Marshal.GetLastWin32Error()}).");
             ready.Set();
@@ -55,7 +54,6 @@ public sealed class InputLock
                 while (Native.GetMessage(out _, IntPtr.Zero, 0, 0) > 0) { }
             if (keyHook != IntPtr.Zero) Native.UnhookWindowsHookEx(keyHook);
             if (mouseHook != IntPtr.Zero) Native.UnhookWindowsHookEx(mouseHook);
-            keyHook = mouseHook = IntPtr.Zero;
         }) { IsBackground = true, Name = "EldeRa input" };
         thread.Start();
         ready.Wait();

@@ -43,14 +43,15 @@ public sealed class ShortcutProofDialog : Window
         // With Alt held, WPF reports Key.System and puts the real key in SystemKey.
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         if (key == Key.Escape) { DialogResult = false; return; }
+        var vk = KeyInterop.VirtualKeyFromKey(key);
         // A modifier alone: wait for the main key.
-        if (key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin) return;
+        if (Shortcut.IsModifierVk(vk)) return;
         var mods = Keyboard.Modifiers;
         var pressed = new Shortcut
         {
             Ctrl = mods.HasFlag(ModifierKeys.Control), Alt = mods.HasFlag(ModifierKeys.Alt), Shift = mods.HasFlag(ModifierKeys.Shift),
             Win = Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin),
-            Vk = KeyInterop.VirtualKeyFromKey(key),
+            Vk = vk,
         };
         if (pressed.Modifiers == s.Shortcut.Modifiers && pressed.Vk == s.Shortcut.Vk) DialogResult = true;
         else status.Text = $"That was {pressed}. Press {s.Shortcut}.";
