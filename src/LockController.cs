@@ -50,7 +50,8 @@ public sealed class LockController
         input.PinEntered += p => ui.BeginInvoke(() => OnPin(p));
         ApplySettings();
         // Note which key (if any) is plugged in right now - so that pulling it out later is noticed.
-        _ = Task.Run(() => keyWasIn = UsbKey.FindTrusted(s.UsbKeys) is not null);
+        // The result is written on the UI thread, like DevicesChanged's.
+        _ = Task.Run(() => UsbKey.FindTrusted(s.UsbKeys) is not null).ContinueWith(r => ui.BeginInvoke(() => keyWasIn = r.Result));
     }
 
     public void ApplySettings()
@@ -135,8 +136,8 @@ public sealed class LockController
 
         // Save the session.
         s.TotalIntrusions += session.Count;
-        // Newest intrusions go first; the kept history is capped at 200 entries.
-        s.LastIntrusions = session.Concat(s.LastIntrusions).Take(200).ToList();
+        // Newest intrusions go first (session holds them oldest-first); the kept history is capped at 200 entries.
+        s.LastIntrusions = Enumerable.Reverse(session).Concat(s.LastIntrusions).Take(200).ToList();
         // A failed save must not stop the unlock, so its error is ignored.
         try { s.Save(); } catch { }
 
@@ -196,6 +197,8 @@ public sealed class LockController
             overlays.Add(o);
             o.Show();
         }
+        // A lock may start before the preview ends and add its own overlays to the list.
+        var shown = overlays.ToList();
         if (s.Sound) Theme.PlayLock();
         var step = 0;
         var t = new DispatcherTimer(DispatcherPriority.Send, ui) { Interval = TimeSpan.FromMilliseconds(2200) };
@@ -204,14 +207,14 @@ public sealed class LockController
             // Two fake intrusions, about 2.2 s apart, then the overlays close on the third tick.
             if (step++ < 2)
             {
-                foreach (var o in overlays) { o.SetTries(step); o.React(null); }
+                foreach (var o in shown) { o.SetTries(step); o.React(null); }
                 if (s.Sound) Theme.PlayNana();
             }
             else
             {
                 t.Stop();
-                var doomed = overlays.ToList();
-                overlays.Clear();
+                // Only the preview's overlays that an unlock has not already closed.
+                var doomed = shown.Where(overlays.Remove).ToList();
                 foreach (var o in doomed) o.Outro(new Action(() => o.Close()));
                 if (s.Sound) Theme.PlayUnlock();
             }

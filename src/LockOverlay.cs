@@ -138,7 +138,7 @@ namespace EldeRa
             });
             // scan beam, clipped to the orb
             scan.Height = 3; scan.VerticalAlignment = VerticalAlignment.Top; scan.Margin = new(8, 0, 8, 0);
-            scan.Fill = new LinearGradientBrush(Colors.Transparent, glow, 0);
+            scan.Fill = new LinearGradientBrush(new GradientStopCollection(), 0);
             ((LinearGradientBrush)scan.Fill).GradientStops.Add(new GradientStop(Colors.Transparent, 0));
             ((LinearGradientBrush)scan.Fill).GradientStops.Add(new GradientStop(glow, 0.5));
             ((LinearGradientBrush)scan.Fill).GradientStops.Add(new GradientStop(Colors.Transparent, 1));
@@ -246,6 +246,8 @@ namespace EldeRa
             // as it flies.
             var shrink = new DoubleAnimation(1.25 * s.BadgeScale, s.BadgeScale, TimeSpan.FromMilliseconds(700))
             { BeginTime = TimeSpan.FromMilliseconds(1300) };
+            // Until the shrink begins the badge shows the transform's own value, so it starts there.
+            ((ScaleTransform)badge.RenderTransform).ScaleX = ((ScaleTransform)badge.RenderTransform).ScaleY = 1.25 * s.BadgeScale;
             ((ScaleTransform)badge.RenderTransform).BeginAnimation(ScaleTransform.ScaleXProperty, shrink);
             ((ScaleTransform)badge.RenderTransform).BeginAnimation(ScaleTransform.ScaleYProperty, shrink);
         }

@@ -64,9 +64,8 @@ public partial class Settings
     {
         get
         {
-            // Reading Path also creates the folder, so Save can write the temp file on first run
-            // without checking for it.
-            var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EldeRa");
+            // Reading Path also creates the folder. Dir keeps ELDERA_DATA's redirect, as Save does.
+            var dir = Dir;
             Directory.CreateDirectory(dir);
             return System.IO.Path.Combine(dir, "settings.json");
         }

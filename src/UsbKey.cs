@@ -85,7 +85,7 @@ public static class UsbKey
             if (!File.Exists(file) || new FileInfo(file).Length > 4096) return null;
             var body = JsonSerializer.Deserialize<KeyFile>(File.ReadAllText(file));
             if (body == null) return null;
-            var key = (trusted as List<UsbKeyInfo>)?.Find(x => x.Id == body.Id);
+            var key = trusted.FirstOrDefault(x => x.Id == body.Id);
             if (key == null) return null;
             // A stored serial of 0 skips the serial check; any other value must match the stick's
             // current volume serial.

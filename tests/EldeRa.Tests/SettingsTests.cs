@@ -53,6 +53,7 @@ public sealed class SettingsTests : IDisposable
         s.SetPin("4826");
         s.AddIntrusion("wheel");
         s.Save();
+        Assert.Equal(File, Settings.Path);
 
         var back = Settings.Load();
         Assert.Equal("Hands off", back.Message);
