@@ -64,10 +64,9 @@ public partial class Settings
     {
         get
         {
-            // Reading Path also creates the folder. Dir keeps ELDERA_DATA's redirect, as Save does.
-            var dir = Dir;
-            Directory.CreateDirectory(dir);
-            return System.IO.Path.Combine(dir, "settings.json");
+            // Reading Path also creates the folder. It is the same file that Load and Save use.
+            Directory.CreateDirectory(Dir);
+            return FilePath;
         }
     }
 
