@@ -61,10 +61,10 @@ public static class Ui
     };
 
     /// <summary>
-    /// Mb is the extension in U below; it sets only the bottom margin and returns the same element,
-    /// so it can be chained.
+    /// BottomMargin is the extension in UiExtensions below; it sets only the bottom margin and
+    /// returns the same element, so it can be chained.
     /// </summary>
-    public static TextBlock Kicker(string t) => Text(t.ToUpperInvariant(), 10.5, true, Theme.Ember).Mb(4);
+    public static TextBlock Kicker(string t) => Text(t.ToUpperInvariant(), 10.5, true, Theme.Ember).BottomMargin(4);
 
     public static Border Card(string title, string? sub, params UIElement[] children)
     {
@@ -296,7 +296,7 @@ public static class Ui
     }
 }
 
-static file class U
+static file class UiExtensions
 {
-    public static T Mb<T>(this T e, double v) where T : FrameworkElement { e.Margin = new Thickness(0, 0, 0, v); return e; }
+    public static T BottomMargin<T>(this T e, double v) where T : FrameworkElement { e.Margin = new Thickness(0, 0, 0, v); return e; }
 }
