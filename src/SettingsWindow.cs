@@ -151,11 +151,11 @@ public sealed class SettingsWindow : Window
         var emoji = Ui.Input(s.Emoji, t => { s.Emoji = t; Save(); }, 8);
         emoji.Width = 70; emoji.HorizontalAlignment = HorizontalAlignment.Left; emoji.FontFamily = new FontFamily("Segoe UI Emoji");
 
-        var reactions = new[] { ("🙅", "Na na naaa"), ("😼", "Nope."), ("🛑", "Hands off"), ("🛡️", "Guarded by EldeRa"), ("🙈", "Not now"), ("🐱", "Cat detected"), ("🤖", "Access denied, human") };
+        var reactions = new (string Emoji, string Message)[] { ("🙅", "Na na naaa"), ("😼", "Nope."), ("🛑", "Hands off"), ("🛡️", "Guarded by EldeRa"), ("🙈", "Not now"), ("🐱", "Cat detected"), ("🤖", "Access denied, human") };
         // The chip for the current look is found by both emoji and message. A custom pair matches
         // none, so no chip is selected.
-        var chips = Ui.Chips(reactions.Select(p => (p, $"{p.Item1} {p.Item2}")), reactions.FirstOrDefault(p => p.Item2 == s.Message && p.Item1 == s.Emoji),
-            p => { s.Emoji = p.Item1; s.Message = p.Item2; emoji.Text = p.Item1; msg.Text = p.Item2; Save(); });
+        var chips = Ui.Chips(reactions.Select(p => (p, $"{p.Emoji} {p.Message}")), reactions.FirstOrDefault(p => p.Message == s.Message && p.Emoji == s.Emoji),
+            p => { s.Emoji = p.Emoji; s.Message = p.Message; emoji.Text = p.Emoji; msg.Text = p.Message; Save(); });
 
         page.Children.Add(Ui.Card("The look", "What shows when someone touches the frozen PC. Your own words and emoji.", new UIElement[]
         {
@@ -164,8 +164,8 @@ public sealed class SettingsWindow : Window
             Ui.Text("Away note (under the hologram)", 12, true, Theme.Muted, true),
             Ui.Input(s.AwayNote, t => { s.AwayNote = t; Save(); }, 40),
             Ui.Text("Hologram", 12, true, Theme.Muted, true),
-            Ui.Chips(Theme.Holograms.Select(h => (h.Item1, h.Item2)), s.Theme, v => { s.Theme = v; Save(); },
-                v => Theme.Hologram(v).Item1),
+            Ui.Chips(Theme.Holograms.Select(h => (h.Id, h.Name)), s.Theme, v => { s.Theme = v; Save(); },
+                v => Theme.Hologram(v).Glow),
             Ui.Text("Corner", 12, true, Theme.Muted, true),
             Ui.Chips(new[] { ("topLeft", "↖ Top left"), ("topRight", "↗ Top right"), ("bottomLeft", "↙ Bottom left"), ("bottomRight", "↘ Bottom right") },
                 s.Corner, v => { s.Corner = v; Save(); }),
