@@ -21,7 +21,7 @@ public static class Theme
     /// Two-tone glow for each hologram.
     public static (string Id, string Name, Color Glow, Color Soft)[] Holograms =
     {
-        ("ember", "Ember", Color.FromRgb(255, 138, 61), Color.FromRgb(255, 178, 107)),
+        ("ember", "Ember", Ember, Color.FromRgb(255, 178, 107)),
         ("cyan", "Cyan", Color.FromRgb(56, 217, 255), Color.FromRgb(155, 240, 255)),
         ("violet", "Violet", Color.FromRgb(155, 132, 255), Color.FromRgb(201, 189, 255)),
         ("lime", "Lime", Color.FromRgb(140, 245, 90), Color.FromRgb(200, 255, 168)),
