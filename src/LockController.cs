@@ -132,7 +132,7 @@ public sealed class LockController
         // overlays while the old ones are still fading out.
         var closing = overlays.ToList();
         overlays.Clear();
-        foreach (var o in closing) o.Outro(new Action(() => o.Close()));
+        foreach (var o in closing) o.Outro(o.Close);
 
         // Save the session.
         s.TotalIntrusions += session.Count;
@@ -215,7 +215,7 @@ public sealed class LockController
                 t.Stop();
                 // Only the preview's overlays that an unlock has not already closed.
                 var doomed = shown.Where(overlays.Remove).ToList();
-                foreach (var o in doomed) o.Outro(new Action(() => o.Close()));
+                foreach (var o in doomed) o.Outro(o.Close);
                 if (s.Sound) Theme.PlayUnlock();
             }
         };

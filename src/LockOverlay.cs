@@ -357,7 +357,7 @@ namespace EldeRa
                 {
                     // Freezing makes the BitmapSource immutable and independent of the deleted
                     // HBITMAP, so it can stay as the image source after DeleteObject.
-                    var src = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hb, 0, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    var src = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hb, 0, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                     src.Freeze();
                     frozen.Source = src;
                 }

@@ -74,8 +74,8 @@ internal static class SelfTest
         {
             result["shots"] = shots;
             File.WriteAllText(Path.Combine(Settings.Dir, "result.json"),
-                System.Text.Json.JsonSerializer.Serialize(result,
-                    new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+                JsonSerializer.Serialize(result,
+                    new JsonSerializerOptions { WriteIndented = true }));
             app.Shutdown();
         }
 

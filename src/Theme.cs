@@ -83,7 +83,7 @@ public static class Theme
     private static MemoryStream Tones(params (double Hz, double Seconds)[] notes)
     {
         const int rate = 22050;
-        var samples = new System.Collections.Generic.List<short>();
+        var samples = new List<short>();
         foreach (var (hz, sec) in notes)
         {
             // Note length in samples: 0.13 s at 22050 Hz is 2866 samples.
